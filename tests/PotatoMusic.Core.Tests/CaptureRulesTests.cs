@@ -49,4 +49,30 @@ public sealed class CaptureRulesTests
         writer.Finish();
         Assert.Equal(40, new FileInfo(closed[1].PcmPath).Length);
     }
+
+    [Fact]
+    public void CoverArtStaysWithItsTrack()
+    {
+        using var files = new TestFiles();
+        var format = new AudioFormat(100, 2, 16);
+        var session = new RecordingSession(files.Dir, 0.01, format);
+        var closed = new List<ClosedSegment>();
+        session.SegmentClosed += closed.Add;
+        byte[] coverA = [1], coverB = [2];
+
+        session.Start();
+        session.HandleNowPlaying(Info(100, 0, "A"));
+        session.HandleCoverArt(coverA);
+        // An update that starts the next track and brings its cover with it.
+        session.HandleNowPlaying(new NowPlayingInfo { Title = "B", Duration = 200, Artwork = coverB });
+        session.AppendPcm(format, new byte[8]);
+        session.Stop();
+        // A new sender: nothing of the last connection's cover is left.
+        session.Start();
+        session.HandleNowPlaying(Info(300, 0, "C"));
+        session.Stop();
+
+        Assert.Equal(["A", "B", "C"], closed.Select(c => c.Track!.Title));
+        Assert.Equal([coverA, coverB, null], closed.Select(c => c.Track!.Artwork));
+    }
 }

@@ -56,6 +56,8 @@ public sealed class RecordingSession
         _detector.Reset();
         _lyrics.Reset();
         _writer.ResetCounters();
+        _currentArtwork = null;
+        _currentArtworkId = null;
         _writer.BeginSession();
         _running = true;
         Log.Info("录音会话开始");
@@ -124,14 +126,15 @@ public sealed class RecordingSession
     public void HandleNowPlaying(NowPlayingInfo info)
     {
         if (!_running) return;
+        if (info.Elapsed is { } elapsed) _lastElapsed = elapsed;
+        NowPlayingUpdated?.Invoke(info);
+        _detector.Handle(info);
+        // Cached after the detector, so a track that this update closes never takes its cover.
         if (info.Artwork is { Length: > 0 })
         {
             _currentArtwork = info.Artwork;
             _currentArtworkId = info.ArtworkId;
         }
-        if (info.Elapsed is { } elapsed) _lastElapsed = elapsed;
-        NowPlayingUpdated?.Invoke(info);
-        _detector.Handle(info);
         PublishLyricsIfChanged();
     }
 
