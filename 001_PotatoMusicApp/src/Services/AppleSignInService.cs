@@ -5,7 +5,7 @@ namespace PotatoMusic.App.Services;
 
 public static class AppleSignInService
 {
-    private const string AuthorizeEndpoint = "https://appleid.apple.com/auth/authorize";
+    private static readonly string AuthorizeEndpoint = AuthService.Server("https://appleid.apple.com/auth/authorize");
     public const string Scheme = "potato";
     public const string CallbackHost = "apple-login";
 

@@ -26,7 +26,7 @@ public sealed class AuthException : Exception
 /// </summary>
 public static class AuthService
 {
-    public const string ApiBase = "https://potato-store.example/purchase/api";
+    public static readonly string ApiBase = Server("https://potato-store.example/purchase/api");
     public const string ProProductId = "com.example.potatomusic.pro";
     public const string AppleClientId = "YOUR_APPLE_CLIENT_ID";
     public const string GoogleIosClientId = "YOUR_GOOGLE_IOS_CLIENT_ID.apps.googleusercontent.com";
@@ -34,6 +34,15 @@ public static class AuthService
     public const string BundleId = "com.example.potatomusic";
     private const string ApiVersion = "2.0";
     private const string ClientVersion = "1.2.2 (build 6)";
+
+    /// <summary>
+    /// With POTATO_SERVER set (e.g. http://127.0.0.1:5080) the URL keeps its path and takes that
+    /// scheme, host and port instead; unset, the URL is returned as it is.
+    /// </summary>
+    public static string Server(string url) =>
+        Environment.GetEnvironmentVariable("POTATO_SERVER") is { Length: > 0 } server
+            ? server.TrimEnd('/') + new Uri(url).PathAndQuery
+            : url;
 
     // Keeps one connection alive across status polls. A fresh client per request would reopen TLS
     // every two seconds while waiting in the browser, which burns battery and gets throttled.

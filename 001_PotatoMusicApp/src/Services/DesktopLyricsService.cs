@@ -204,6 +204,7 @@ public sealed class DesktopLyricsService : ObservableObject, IDisposable
         OnPropertyChanged(nameof(FontSize));
         OnPropertyChanged(nameof(InfoFontSize));
         OnPropertyChanged(nameof(SecondaryFontSize));
+        RebuildSlots();
     }
 
     public void SetColor(string hex)
@@ -211,6 +212,7 @@ public sealed class DesktopLyricsService : ObservableObject, IDisposable
         Settings.ColorHex = hex;
         Save();
         OnPropertyChanged(nameof(TextBrush));
+        RebuildSlots();
     }
 
     public void SetOpacity(double value)

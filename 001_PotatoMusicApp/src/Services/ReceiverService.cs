@@ -18,7 +18,10 @@ public sealed class ReceiverService : IAsyncDisposable
     private const int MaxPcmBytes = 8 * 1024 * 1024;
     private const int MaxMetaBytes = 16 * 1024 * 1024;
 
-    private readonly Channel<ReceiverPacket> _queue = Channel.CreateBounded<ReceiverPacket>(
+    // StopAsync completes the channel, so every Start opens a fresh one.
+    private Channel<ReceiverPacket> _queue = NewQueue();
+
+    private static Channel<ReceiverPacket> NewQueue() => Channel.CreateBounded<ReceiverPacket>(
         new BoundedChannelOptions(QueueCapacity)
         {
             SingleReader = true,
@@ -60,6 +63,7 @@ public sealed class ReceiverService : IAsyncDisposable
             }
 
             _phase = ReceiverPhase.Starting;
+            _queue = NewQueue();
             _self = GCHandle.Alloc(this);
             var user = GCHandle.ToIntPtr(_self);
 

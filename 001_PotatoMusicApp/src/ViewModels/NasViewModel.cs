@@ -175,6 +175,7 @@ public sealed class NasViewModel : ObservableObject
         OnPropertyChanged(nameof(HasSite));
         OnPropertyChanged(nameof(Title));
         OnPropertyChanged(nameof(HasParent));
+        RefreshCommand.RaiseCanExecuteChanged();
         await ReloadAsync();
     }
 
@@ -182,6 +183,7 @@ public sealed class NasViewModel : ObservableObject
     {
         CancelLoad();
         _site = null;
+        RefreshCommand.RaiseCanExecuteChanged();
         _currentPath = "";
         _itemMap.Clear();
         Items.Clear();

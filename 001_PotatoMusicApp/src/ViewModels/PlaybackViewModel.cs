@@ -198,6 +198,7 @@ namespace PotatoMusic.App.ViewModels
 				{
 					OnPropertyChanged(nameof(ProgressFraction));
 					OnPropertyChanged(nameof(TimeText));
+					OnPropertyChanged(nameof(ElapsedText));
 				}
 			}
 		}

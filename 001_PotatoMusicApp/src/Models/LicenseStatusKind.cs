@@ -1,0 +1,9 @@
+namespace PotatoMusic.App.Models;
+
+public enum LicenseStatusKind
+{
+    Unverified,
+    Trial,
+    Licensed,
+    Expired
+}

@@ -1,0 +1,8 @@
+namespace PotatoMusic.App.Models;
+
+public enum MainTab
+{
+    Library,
+    AirPlay,
+    Profile
+}

@@ -1,0 +1,9 @@
+namespace PotatoMusic.App.Services;
+
+public enum AuthErrorKind
+{
+    Network,
+    Unauthorized,
+    Unparsable,
+    BadUrl
+}

@@ -1,0 +1,9 @@
+namespace PotatoMusic.App.Services;
+
+public enum ReceiverPhase
+{
+    Idle,
+    Starting,
+    Running,
+    Stopping
+}

@@ -1,0 +1,8 @@
+namespace PotatoMusic.App.ViewModels;
+
+public enum PlaybackRepeatMode
+{
+    Off,
+    All,
+    One
+}
