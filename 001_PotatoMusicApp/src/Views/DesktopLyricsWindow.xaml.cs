@@ -42,8 +42,10 @@ public partial class DesktopLyricsWindow : Window
         _service = service;
         InitializeComponent();
         DataContext = service;
-        _positionSaveTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(300), DispatcherPriority.Background,
-            (_, _) => FlushPosition(), Dispatcher);
+        // This constructor form does not start the timer: only a move does.
+        _positionSaveTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
+            { Interval = TimeSpan.FromMilliseconds(300) };
+        _positionSaveTimer.Tick += (_, _) => FlushPosition();
         SourceInitialized += (_, _) => ApplyWindowFlags();
         Loaded += (_, _) => PlaceInitial();
         LocationChanged += OnLocationChanged;
