@@ -57,11 +57,15 @@ public sealed class UpdateService
         return path;
     }
 
-    /// <summary>Starts the installer and shuts the app down so the installer can replace it.</summary>
+    /// <summary>
+    /// Starts the installer and shuts the app down so the installer can replace it. Closing the main
+    /// window takes App's exit path, which disposes the shell before it shuts down; Shutdown alone
+    /// would end the app while that disposal is still awaited.
+    /// </summary>
     public async Task InstallAsync(string installerPath, IProgress<string> progress)
     {
         progress.Report(Loc.T("update.installing"));
         Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
-        await Application.Current.Dispatcher.InvokeAsync(() => Application.Current.Shutdown());
+        await Application.Current.Dispatcher.InvokeAsync(() => Application.Current.MainWindow?.Close());
     }
 }

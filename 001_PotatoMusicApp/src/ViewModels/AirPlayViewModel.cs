@@ -170,7 +170,7 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
     public double Position => _position;
     public double Duration => _duration;
     public double ProgressFraction => _duration <= 0 ? 0 : Math.Clamp(_position / _duration, 0, 1);
-    public string TimeText => FormatTime(_position) + " / " + FormatTime(_duration);
+    public string TimeText => PlaybackViewModel.FormatTime(_position) + " / " + PlaybackViewModel.FormatTime(_duration);
 
     public string ErrorText
     {
@@ -252,6 +252,8 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
         _recording.LyricsUpdated -= OnLyricsUpdated;
         _recording.Failed -= OnRecordingFailed;
         await StopAsync();
+        // StopAsync skips a receiver that is still starting; this waits for the start and stops it.
+        await _receiver.DisposeAsync();
         _receiver.PacketReceived -= OnPacket;
         await _recording.DisposeAsync();
         _playback.StopMonitor();
@@ -325,7 +327,7 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
                 _dispatcher.BeginInvoke(OnDisconnected);
                 break;
             case CoverArtPacket cover:
-                var image = DecodeCover(cover.Image);
+                var image = PlaybackViewModel.ToImage(cover.Image);
                 if (image is not null) _dispatcher.BeginInvoke(() => Cover = image);
                 break;
             case VolumePacket volume:
@@ -437,30 +439,4 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
     private void OnLanguageChanged(object? sender, EventArgs e) => NotifyAllProperties();
 
     private void ApplyMonitorVolume() => _playback.MonitorVolume = (float)_settings.Current.MonitorVolume * _senderGain;
-
-    /// <summary>Frozen, so it can be built on the pump thread and shown on the UI thread.</summary>
-    private static ImageSource? DecodeCover(byte[] data)
-    {
-        try
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(data);
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
-        catch (Exception ex)
-        {
-            Log.Warn("解析 AirPlay 封面失败: " + ex.Message);
-            return null;
-        }
-    }
-
-    private static string FormatTime(double seconds)
-    {
-        var total = (int)Math.Round(Math.Max(0, seconds));
-        return $"{total / 60}:{total % 60:D2}";
-    }
 }

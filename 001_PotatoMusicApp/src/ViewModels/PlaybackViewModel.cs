@@ -759,7 +759,7 @@ namespace PotatoMusic.App.ViewModels
 
 		private string ResolvePath(Song song) => song.ResolvePath(_settings.ResolveOutputDir());
 
-		private static ImageSource ToImage(byte[] data)
+		internal static ImageSource ToImage(byte[] data)
 		{
 			if (data == null || data.Length == 0)
 			{
@@ -786,7 +786,7 @@ namespace PotatoMusic.App.ViewModels
 			}
 		}
 
-		private static string FormatTime(double seconds)
+		internal static string FormatTime(double seconds)
 		{
 			if (double.IsNaN(seconds) || seconds <= 0)
 			{

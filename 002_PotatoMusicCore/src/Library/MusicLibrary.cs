@@ -9,7 +9,7 @@ namespace PotatoMusic.Core.Library;
 public sealed class MusicLibrary
 {
     const string IndexFileName = "potato-library.json";
-    static readonly string[] AudioExtensions = [".flac", ".mp3", ".m4a", ".wav", ".aac", ".wma"];
+    public static readonly string[] AudioExtensions = [".flac", ".mp3", ".m4a", ".wav", ".aac", ".wma"];
 
     sealed class Entry
     {

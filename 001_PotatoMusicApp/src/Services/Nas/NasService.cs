@@ -19,7 +19,6 @@ public sealed class NasException : Exception
 /// </summary>
 public sealed class NasService : IDisposable
 {
-    private static readonly string[] AudioExtensions = [".flac", ".mp3", ".m4a", ".wav", ".aac", ".wma"];
 
     private readonly string _path;
     /// <summary>Replaced as a whole on every change, so readers on pool threads need no lock.</summary>
@@ -81,7 +80,7 @@ public sealed class NasService : IDisposable
             {
                 token.ThrowIfCancellationRequested();
                 var isDirectory = info is DirectoryInfo;
-                if (!isDirectory && !AudioExtensions.Contains(info.Extension, StringComparer.OrdinalIgnoreCase))
+                if (!isDirectory && !MusicLibrary.AudioExtensions.Contains(info.Extension, StringComparer.OrdinalIgnoreCase))
                     continue;
                 entries.Add(new NasEntry
                 {
