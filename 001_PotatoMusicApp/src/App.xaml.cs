@@ -18,7 +18,6 @@ namespace PotatoMusic.App;
 /// </summary>
 public partial class App : Application
 {
-    private const string GoogleScheme = "com.googleusercontent.apps.YOUR-GOOGLE-CLIENT-ID";
     /// <summary>Per user and session, like the Local\ mutex.</summary>
     private static readonly string PipeName =
         $"PotatoMusic.Callback.{Environment.UserName}.{System.Diagnostics.Process.GetCurrentProcess().SessionId}";
@@ -42,7 +41,7 @@ public partial class App : Application
         }
 
         RegisterScheme(AppleSignInService.Scheme);
-        RegisterScheme(GoogleScheme);
+        RegisterScheme(AccountService.GoogleCallbackScheme);
 
         var settings = new SettingsService();
         LocalizationService.Instance.Initialize(settings);
@@ -75,7 +74,7 @@ public partial class App : Application
 
     private static bool IsCallbackUrl(string arg) =>
         arg.StartsWith(AppleSignInService.Scheme + ":", StringComparison.OrdinalIgnoreCase) ||
-        arg.StartsWith(GoogleScheme + ":", StringComparison.OrdinalIgnoreCase);
+        arg.StartsWith(AccountService.GoogleCallbackScheme + ":", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The browser starts the exe with the URL as its argument.</summary>
     private static void RegisterScheme(string scheme)

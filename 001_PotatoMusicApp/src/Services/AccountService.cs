@@ -27,7 +27,7 @@ public sealed class AccountService : ObservableObject
     /// <summary>
     /// Google hands the code back on this custom scheme. HandleCallback compares it ignoring case.
     /// </summary>
-    private const string GoogleCallbackScheme = "com.googleusercontent.apps.YOUR-GOOGLE-CLIENT-ID";
+    internal const string GoogleCallbackScheme = "com.googleusercontent.apps.YOUR-GOOGLE-CLIENT-ID";
 
     private readonly Dispatcher _dispatcher;
     private readonly AccountStore _store;

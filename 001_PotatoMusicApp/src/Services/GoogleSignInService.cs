@@ -12,7 +12,7 @@ public static class GoogleSignInService
 {
     private static readonly string AuthorizeEndpoint = AuthService.Server("https://accounts.google.com/o/oauth2/v2/auth");
     private static readonly string TokenEndpoint = AuthService.Server("https://oauth2.googleapis.com/token");
-    private const string RedirectUri = "com.googleusercontent.apps.YOUR-GOOGLE-CLIENT-ID:/oauth2redirect";
+    private const string RedirectUri = AccountService.GoogleCallbackScheme + ":/oauth2redirect";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
