@@ -346,10 +346,7 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
         _title = track?.Title ?? "";
         _artist = track?.Artist ?? "";
         _album = track?.Album ?? "";
-        OnPropertyChanged(nameof(Title));
-        OnPropertyChanged(nameof(Artist));
-        OnPropertyChanged(nameof(Album));
-        OnPropertyChanged(nameof(HasAlbum));
+        NotifyNowPlaying();
         UpdateProgress();
     });
 
@@ -389,6 +386,7 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
         Cover = null;
         _position = _duration = 0;
         NotifyNowPlaying();
+        NotifyProgress();
         _desktopLyrics.AirplaySourceActive = false;
         _desktopLyrics.Clear();
     }
@@ -398,10 +396,7 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
         if (!_isConnected) return;
         _position = _recording.Elapsed;
         _duration = _recording.Duration;
-        OnPropertyChanged(nameof(Position));
-        OnPropertyChanged(nameof(Duration));
-        OnPropertyChanged(nameof(ProgressFraction));
-        OnPropertyChanged(nameof(TimeText));
+        NotifyProgress();
         _desktopLyrics.Update(_title, _artist, _lyrics, _position, _duration, isPlaying: true);
     }
 
@@ -411,6 +406,10 @@ public sealed class AirPlayViewModel : ObservableObject, IAsyncDisposable
         OnPropertyChanged(nameof(Artist));
         OnPropertyChanged(nameof(Album));
         OnPropertyChanged(nameof(HasAlbum));
+    }
+
+    private void NotifyProgress()
+    {
         OnPropertyChanged(nameof(Position));
         OnPropertyChanged(nameof(Duration));
         OnPropertyChanged(nameof(ProgressFraction));

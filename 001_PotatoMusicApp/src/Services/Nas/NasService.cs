@@ -19,7 +19,6 @@ public sealed class NasException : Exception
 /// </summary>
 public sealed class NasService : IDisposable
 {
-
     private readonly string _path;
     /// <summary>Replaced as a whole on every change, so readers on pool threads need no lock.</summary>
     private List<StoredSite> _stored = [];
