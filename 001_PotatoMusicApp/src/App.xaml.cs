@@ -40,6 +40,8 @@ public partial class App : Application
             return;
         }
 
+        var log = new UiLogService(Dispatcher);
+        Log.AddSink(log);
         RegisterScheme(AppleSignInService.Scheme);
         RegisterScheme(AccountService.GoogleCallbackScheme);
 
@@ -47,8 +49,6 @@ public partial class App : Application
         LocalizationService.Instance.Initialize(settings);
         var theme = new ThemeService();
         theme.Apply(settings.Current.Theme);
-        var log = new UiLogService(Dispatcher);
-        Log.AddSink(log);
 
         _account = new AccountService(Dispatcher,
             new AccountStore(Path.Combine(settings.ConfigDir, "account.json")));

@@ -5,7 +5,9 @@
  * folder of 16-bit PCM WAV files it acts as one sender: pairing, connected, then per file (name
  * order) a DMAP metadata item, the cover (same-named .jpg or .png), progress about once a second
  * and the audio in 352-frame chunks at real time (FG2_REPLAY_SPEED multiplies the pace), then
- * disconnected.
+ * disconnected. Like a real engine, whose output lags the sender by about 2 s, each file after
+ * the first is announced (metadata, then cover) when the file before it has 2 s of audio left to
+ * deliver, counted in that file's frames, and not again at its own first frame.
  */
 #ifdef _WIN32
 #  define _CRT_SECURE_NO_WARNINGS
@@ -27,6 +29,7 @@
 #include "fg2.h"
 
 #define CHUNK_FRAMES 352
+#define LEAD_SECONDS 2 /* how long before its first frame the next file is announced */
 #define SENDER_NAME "Replay"
 #define SENDER_ID "02:00:00:00:00:01"
 #define SENDER_FINGERPRINT "00:11:22:33:44:55:66:77"
@@ -335,36 +338,57 @@ static void send_cover(fg2_receiver *rx, const char *stem)
     }
 }
 
-/* Plays one file; rtp advances by the frames sent. */
-static void play_file(fg2_receiver *rx, const char *album, const char *name, uint32_t *rtp)
+/* Opens name at its PCM data; NULL (with a warning when warn is set) unless it is 16-bit PCM. */
+static FILE *open_wav(fg2_receiver *rx, const char *name, wav_info *w, int warn)
 {
     char *path = join(rx->dir, "/", name);
-    char *stem = malloc(strlen(name) - 3);
     FILE *f = path ? open_file(path) : NULL;
-    wav_info w = { 0 };
+    free(path);
+    if (!f || !read_wav(f, w)) {
+        if (warn) rx_log(rx, FG2_LOG_WARN, "Replay: skipping %s (not a readable WAV file)", name);
+    } else if (w->format != 1 || w->bits != 16 || !w->channels || !w->rate) {
+        if (warn) rx_log(rx, FG2_LOG_WARN, "Replay: skipping %s (format %u, %u-bit; only 16-bit PCM is played)",
+                         name, w->format, w->bits);
+    } else {
+        return f;
+    }
+    if (f) fclose(f);
+    return NULL;
+}
+
+/* What the sender sends when it starts a file: the metadata item, then the cover. */
+static void announce(fg2_receiver *rx, const char *album, const char *name, const wav_info *w)
+{
+    size_t n = strlen(name) - 4;
+    char *stem = malloc(n + 1);
+    if (!stem) return;
+    memcpy(stem, name, n);
+    stem[n] = '\0';
+    send_metadata(rx, stem, album, (uint32_t)((uint64_t)(w->data_len / (w->channels * 2)) * 1000 / w->rate));
+    send_cover(rx, stem);
+    free(stem);
+}
+
+/* Plays one file, announcing it first unless that is done; announces next (may be NULL) when
+   LEAD_SECONDS of this file are left and returns whether it did. rtp advances by the frames sent. */
+static int play_file(fg2_receiver *rx, const char *album, const char *name, int announced,
+                     const char *next, uint32_t *rtp)
+{
+    wav_info w = { 0 }, nw = { 0 };
+    FILE *f = open_wav(rx, name, &w, 1), *nf;
     uint8_t *buf = NULL;
     uint32_t block, total, sent = 0, start = *rtp;
     uint64_t t0, next_progress;
+    int next_announced = 0;
 
-    if (!stem || !f || !read_wav(f, &w)) {
-        rx_log(rx, FG2_LOG_WARN, "Replay: skipping %s (not a readable WAV file)", name);
-        goto done;
-    }
-    if (w.format != 1 || w.bits != 16 || !w.channels || !w.rate) {
-        rx_log(rx, FG2_LOG_WARN, "Replay: skipping %s (format %u, %u-bit; only 16-bit PCM is played)",
-               name, w.format, w.bits);
-        goto done;
-    }
+    if (!f) goto done;
     block = w.channels * 2;
     total = w.data_len / block;
     buf = malloc((size_t)CHUNK_FRAMES * block);
     if (!buf) goto done;
 
-    memcpy(stem, name, strlen(name) - 4);
-    stem[strlen(name) - 4] = '\0';
     rx_log(rx, FG2_LOG_INFO, "Replay: %s (%u Hz, %u ch, %u frames)", name, w.rate, w.channels, total);
-    send_metadata(rx, stem, album, (uint32_t)((uint64_t)total * 1000 / w.rate));
-    send_cover(rx, stem);
+    if (!announced) announce(rx, album, name, &w);
 
     t0 = next_progress = now_us();
     while (sent < total) {
@@ -373,6 +397,16 @@ static void play_file(fg2_receiver *rx, const char *album, const char *name, uin
         uint32_t got = (uint32_t)fread(buf, block, want, f);
         uint64_t due = t0 + (uint64_t)(sent * 1e6 / (w.rate * rx->speed)), now;
         if (!got || pause_until(rx, due)) break;
+        if (next && !next_announced && total - sent <= (uint32_t)LEAD_SECONDS * w.rate) {
+            /* A file that is not played is left to warn and be skipped at its turn. */
+            if ((nf = open_wav(rx, next, &nw, 0)) != NULL) {
+                announce(rx, album, next, &nw);
+                fclose(nf);
+                next_announced = 1;
+            } else {
+                next = NULL;
+            }
+        }
         now = now_us();
         if (now >= next_progress) {
             rx->cb.on_progress(rx->cb.user, start, start + sent, start + total);
@@ -392,8 +426,7 @@ static void play_file(fg2_receiver *rx, const char *album, const char *name, uin
 done:
     if (f) fclose(f);
     free(buf);
-    free(stem);
-    free(path);
+    return next_announced;
 }
 
 static void replay(fg2_receiver *rx)
@@ -401,7 +434,7 @@ static void replay(fg2_receiver *rx)
     char **names = NULL, *album;
     const char *end = rx->dir + strlen(rx->dir), *from;
     uint32_t rtp = (uint32_t)(now_us() / 1000 * 44); /* senders start RTP time anywhere */
-    int i, count = list_wavs(rx->dir, &names);
+    int i, announced = 0, count = list_wavs(rx->dir, &names);
 
     if (count < 0) {
         rx_log(rx, FG2_LOG_ERROR, "Replay: cannot list %s", rx->dir);
@@ -426,7 +459,8 @@ static void replay(fg2_receiver *rx)
         rx->connected = 1;
         unlock(rx);
         rx->cb.on_connected(rx->cb.user, SENDER_NAME, SENDER_ID);
-        for (i = 0; i < count && !pause_until(rx, 0); i++) play_file(rx, album, names[i], &rtp);
+        for (i = 0; i < count && !pause_until(rx, 0); i++)
+            announced = play_file(rx, album, names[i], announced, i + 1 < count ? names[i + 1] : NULL, &rtp);
         lock(rx);
         rx->connected = 0;
         rx->disconnecting = 0;

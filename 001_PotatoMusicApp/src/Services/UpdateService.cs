@@ -34,7 +34,7 @@ public sealed class UpdateService
     {
         using var response = await Http.GetAsync(info.Url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        var name = Path.GetFileName(new Uri(info.Url).AbsolutePath);
+        var name = Path.GetFileName(Uri.UnescapeDataString(new Uri(info.Url).AbsolutePath));
         var path = Path.Combine(Path.GetTempPath(),
             string.IsNullOrEmpty(name) ? $"PotatoMusic-{info.Version}-setup.exe" : name);
         var total = response.Content.Headers.ContentLength;
