@@ -12,6 +12,8 @@ public static class ArtworkCache
     private static readonly Dictionary<string, byte[]?> Cache = new(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, System.Windows.Media.ImageSource> Thumbnails = new(StringComparer.OrdinalIgnoreCase);
     private static readonly object Gate = new();
+    /// <summary>Raised by every Invalidate; a read that started before it is not cached.</summary>
+    private static int _generation;
 
     /// <summary>
     /// A failed read or a file without artwork is cached as null, so the file is not reopened on
@@ -20,14 +22,16 @@ public static class ArtworkCache
     /// </summary>
     public static byte[]? Load(string path)
     {
+        int generation;
         lock (Gate)
         {
             if (Cache.TryGetValue(path, out var cached)) return cached;
+            generation = _generation;
         }
         byte[]? value = null;
         try { value = FlacMetadataReader.TryRead(path)?.Artwork; }
         catch (Exception) { }
-        lock (Gate) Cache[path] = value;
+        lock (Gate) if (generation == _generation) Cache[path] = value;
         return value;
     }
 
@@ -37,9 +41,11 @@ public static class ArtworkCache
         // Each decode width gets its own entry, for example "a.flac|64". Invalidate finds every
         // width of a path through this "|" suffix.
         var key = path + "|" + decodeWidth;
+        int generation;
         lock (Gate)
         {
             if (Thumbnails.TryGetValue(key, out var cached)) return cached;
+            generation = _generation;
         }
         var bytes = Load(path);
         System.Windows.Media.ImageSource? result = null;
@@ -64,7 +70,7 @@ public static class ArtworkCache
         }
         // A failed decode is cached as null too, so bad bytes are not decoded again on every
         // sidebar rebuild.
-        lock (Gate) Thumbnails[key] = result;
+        lock (Gate) if (generation == _generation) Thumbnails[key] = result;
         return result;
     }
 
@@ -72,6 +78,7 @@ public static class ArtworkCache
     {
         lock (Gate)
         {
+            _generation++;
             Cache.Remove(path);
             // The keys are copied with ToList because removing entries while enumerating Keys
             // would throw.

@@ -500,9 +500,14 @@ public sealed class LibraryViewModel : ObservableObject
         var selected = SidebarItems.FirstOrDefault(i => !i.IsHeader && i.Key == _filterKey)
                        ?? SidebarItems.FirstOrDefault(i => !i.IsHeader && i.Key == "all");
         // The backing field is assigned directly, so the setter's NAS and filter side effects
-        // don't run. If the current key no longer has a row, the "all" row is shown, but
-        // _filterKey keeps its value.
+        // don't run. If the current key no longer has a row, the "all" row is shown and the list
+        // is filtered by it.
         _selectedSidebarItem = selected;
+        if (selected is not null && selected.Key != _filterKey)
+        {
+            _filterKey = selected.Key;
+            ApplyFilter();
+        }
         OnPropertyChanged(nameof(SelectedSidebarItem));
         OnPropertyChanged(nameof(FilterTitle));
     }
@@ -681,6 +686,7 @@ public sealed class LibraryViewModel : ObservableObject
 
         _all = songs.ToList();
         _rows.Clear();
+        _libraryRoot = root;
         // After a move the recordings are local files, so the view switches to the local filter.
         _filterKey = "local";
         RebuildSidebar();
@@ -715,7 +721,9 @@ public sealed class LibraryViewModel : ObservableObject
         if (result != WpfResult.Yes)
             return;
 
-        var root = _settings.ResolveOutputDir();
+        // The songs were scanned under _libraryRoot, which the output folder setting may have
+        // left since.
+        var root = _libraryRoot;
         // Each song's files are removed on their own, and failures are only logged. The song is
         // still dropped from the in-memory list below.
         foreach (var song in items)

@@ -181,6 +181,8 @@ public sealed class NasViewModel : ObservableObject
 
     public void Clear()
     {
+        // A listing that already finished and waits on the UI thread is dropped by its generation.
+        Interlocked.Increment(ref _generation);
         CancelLoad();
         _site = null;
         RefreshCommand.RaiseCanExecuteChanged();

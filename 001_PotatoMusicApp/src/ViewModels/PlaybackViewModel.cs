@@ -76,13 +76,7 @@ namespace PotatoMusic.App.ViewModels
 			_desktopLyrics.PreviousRequested += Previous;
 			_desktopLyrics.PlayPauseRequested += TogglePlayPause;
 			_desktopLyrics.NextRequested += Next;
-			_desktopLyrics.PropertyChanged += (_, _) =>
-			{
-				OnPropertyChanged(nameof(IsDesktopLyricsVisible));
-				OnPropertyChanged(nameof(ToggleLyricsTooltip));
-				OnPropertyChanged(nameof(DesktopLyricsClickThrough));
-				OnPropertyChanged(nameof(DesktopLyricsToggleLabel));
-			};
+			_desktopLyrics.PropertyChanged += OnDesktopLyricsPropertyChanged;
 
 			// Runs Tick every 250 ms on the UI dispatcher. It is started only once a song actually
 			// begins playing.
@@ -380,6 +374,14 @@ namespace PotatoMusic.App.ViewModels
 
 		private void OnLanguageChanged(object sender, EventArgs e) => NotifyAllProperties();
 
+		private void OnDesktopLyricsPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			OnPropertyChanged(nameof(IsDesktopLyricsVisible));
+			OnPropertyChanged(nameof(ToggleLyricsTooltip));
+			OnPropertyChanged(nameof(DesktopLyricsClickThrough));
+			OnPropertyChanged(nameof(DesktopLyricsToggleLabel));
+		}
+
 		public void Dispose()
 		{
 			// Safe to call more than once. Handlers are removed before Stop, so this view model no
@@ -398,6 +400,7 @@ namespace PotatoMusic.App.ViewModels
 			_desktopLyrics.PreviousRequested -= Previous;
 			_desktopLyrics.PlayPauseRequested -= TogglePlayPause;
 			_desktopLyrics.NextRequested -= Next;
+			_desktopLyrics.PropertyChanged -= OnDesktopLyricsPropertyChanged;
 			_playback.Stop();
 		}
 
@@ -549,8 +552,9 @@ namespace PotatoMusic.App.ViewModels
 
 		private void Load(Song song, bool autoplay)
 		{
-			// State is reset and announced first, so even if resolving below fails the old song's
-			// time, art and lyrics are off screen.
+			// The old song stops and state is reset and announced first, so even if resolving below
+			// fails the old song neither plays on nor keeps its time, art and lyrics on screen.
+			_playback.Stop();
 			_currentSong = song;
 			_position = 0;
 			_duration = 0;
