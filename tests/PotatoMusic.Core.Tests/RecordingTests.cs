@@ -80,4 +80,27 @@ public sealed class RecordingTests : IDisposable
         // A title that never changed within a track is no lyrics.
         Assert.False(File.Exists(LyricsStore.SidecarPath(_saved[1]!)));
     }
+
+    [Fact]
+    public void AFormatChangeClosesTheOldFormatsAudioAndTimesLaterCutsInTheNewOne()
+    {
+        _session.Start();
+        _session.HandleMetadata(TestFiles.NowPlaying("Song", "Singer", "", 60000));
+        Play(1);
+        var dat = new AudioFormat(48000, 2, 16);
+        void PlayDat(double seconds)
+        {
+            for (var i = 0; i < seconds * 100; i++)
+                _session.AppendPcm(dat, TestFiles.Tone(480, sampleRate: 48000));
+        }
+        PlayDat(1);
+        _session.HandleMetadata(TestFiles.NowPlaying("Next", "Singer", "", 90000));
+        PlayDat(3);
+        _session.Stop();
+
+        // The second file runs on past the boundary by the 2 s delay, counted at 48 kHz.
+        var parts = _saved.Select(path => FlacMetadataReader.TryRead(path!)!)
+            .Select(meta => (meta.SampleRate, Math.Round(meta.TotalSamples / (double)meta.SampleRate, 2)));
+        Assert.Equal([(44100, 1.01), (48000, 3.0), (48000, 1.0)], parts);
+    }
 }

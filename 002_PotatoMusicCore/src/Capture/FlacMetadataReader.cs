@@ -174,8 +174,9 @@ public static class FlacMetadataReader
             offset += 4;
             return v;
         }
+        // Lengths compare as unsigned, so a length field of 2^31 or more is too long, not negative.
         int? vendorLength = ReadU32LE();
-        if (vendorLength is null || offset + vendorLength.Value > payload.Length)
+        if (vendorLength is null || (uint)vendorLength.Value > (uint)(payload.Length - offset))
         {
             return comments;
         }
@@ -189,7 +190,7 @@ public static class FlacMetadataReader
         for (int i = 0; i < count.Value; i++)
         {
             int? len = ReadU32LE();
-            if (len is null || offset + len.Value > payload.Length)
+            if (len is null || (uint)len.Value > (uint)(payload.Length - offset))
             {
                 break;
             }

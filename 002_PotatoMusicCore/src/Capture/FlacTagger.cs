@@ -107,13 +107,14 @@ public static class FlacTagger
             throw new InvalidDataException("FLAC 缺少 STREAMINFO 块");
         }
 
-        // 合并：写入的注释在前，已有注释中不完全相同的追加在后。
+        // 合并：写入的注释在前，已有注释中键未被写入、且不完全相同的追加在后。
         var merged = new List<(string Key, string Value)>(comments);
         foreach (var existing in existingComments)
         {
-            // Tuple equality is exact and case-sensitive on both key and value. Only identical
-            // entries are dropped, so an older value under the same key stays after the new one.
-            if (!merged.Contains(existing))
+            // A written key replaces every old value under it (keys ignore case). Of the rest,
+            // only exact duplicates are dropped.
+            if (!comments.Exists(c => string.Equals(c.Item1, existing.Key, StringComparison.OrdinalIgnoreCase))
+                && !merged.Contains(existing))
             {
                 merged.Add(existing);
             }
@@ -240,8 +241,9 @@ public static class FlacTagger
             offset += 4;
             return v;
         }
+        // Lengths compare as unsigned, so a length field of 2^31 or more is too long, not negative.
         int? vendorLength = ReadU32LE();
-        if (vendorLength is null || offset + vendorLength.Value > payload.Length)
+        if (vendorLength is null || (uint)vendorLength.Value > (uint)(payload.Length - offset))
         {
             return comments;
         }
@@ -255,7 +257,7 @@ public static class FlacTagger
         for (int i = 0; i < count.Value; i++)
         {
             int? len = ReadU32LE();
-            if (len is null || offset + len.Value > payload.Length)
+            if (len is null || (uint)len.Value > (uint)(payload.Length - offset))
             {
                 break;
             }

@@ -91,6 +91,8 @@ public sealed class RecordingSession
             }
         }
         // Written outside _audioLock, so format bookkeeping and file writes never hold both locks.
+        // A new format first closes the audio written in the old one into its own segment.
+        _writer.SetFormat(format);
         _writer.Write(payload);
     }
 

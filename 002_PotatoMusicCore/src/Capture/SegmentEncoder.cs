@@ -10,8 +10,8 @@ public sealed class SegmentEncoder
     readonly RecordingLibrary _library;
     readonly MusicLibrary? _musicLibrary;
     /// <summary>
-    /// The format is read when encoding, not stored per segment, so every segment is encoded with
-    /// the session's latest format.
+    /// Asked only for a segment that carries no format of its own; each segment is encoded in the
+    /// format its PCM was written in.
     /// </summary>
     readonly Func<AudioFormat?> _formatProvider;
 
@@ -28,7 +28,7 @@ public sealed class SegmentEncoder
     {
         var pcm = segment.PcmPath;
         if (!File.Exists(pcm)) return null;
-        var format = _formatProvider();
+        var format = segment.Format ?? _formatProvider();
         // With no known format the PCM is discarded and nothing is written.
         if (format == null)
         {

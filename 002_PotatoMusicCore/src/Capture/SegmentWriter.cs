@@ -2,8 +2,8 @@ using PotatoMusic.Core.Support;
 
 namespace PotatoMusic.Core.Capture;
 
-/// <summary>关闭并等待编码的录音段。</summary>
-public sealed record ClosedSegment(string PcmPath, TrackInfo? Track, string? Lyrics);
+/// <summary>关闭并等待编码的录音段；Format 为段内 PCM 的格式，未知时为 null。</summary>
+public sealed record ClosedSegment(string PcmPath, TrackInfo? Track, string? Lyrics, AudioFormat? Format);
 
 /// <summary>
 /// 把音频字节写进当前段，切曲时关闭当前段并通过 Closed 事件交出。
@@ -13,7 +13,8 @@ public sealed class SegmentWriter
 {
     readonly string _dir;
     readonly object _lock = new();
-    readonly int _boundaryDelayBytes;
+    readonly double _boundaryDelaySec;
+    int _boundaryDelayBytes;
     FileStream? _handle;
     string? _currentPath;
     int _index;
@@ -25,6 +26,7 @@ public sealed class SegmentWriter
     TrackInfo? _pendingClosedTrack;
     string? _pendingLyrics;
     long _bytesWritten;
+    AudioFormat? _format;
 
     public event Action<ClosedSegment>? Closed;
     public Func<TrackInfo?>? TrackProvider { get; set; }
@@ -33,9 +35,9 @@ public sealed class SegmentWriter
     public SegmentWriter(string dir, double boundaryDelaySec, AudioFormat format)
     {
         _dir = dir;
+        _boundaryDelaySec = boundaryDelaySec;
         // Truncated to whole frames so the cut falls on a frame edge, e.g. 2.0 s at 44100 Hz with
-        // 4 bytes per frame gives 352800 bytes. This uses the constructor's format, even if the
-        // format changes later.
+        // 4 bytes per frame gives 352800 bytes. SetFormat works it out again for a new format.
         _boundaryDelayBytes = (int)(boundaryDelaySec * format.SampleRate) * format.BytesPerFrame;
     }
 
@@ -80,6 +82,22 @@ public sealed class SegmentWriter
         }
     }
 
+    /// <summary>格式变化时，已写进当前段的音频按旧格式收尾成一段，之后的写入进新段。</summary>
+    public void SetFormat(AudioFormat format)
+    {
+        lock (_lock)
+        {
+            if (format == _format) return;
+            if (_handle is { Position: > 0 })
+            {
+                _pendingRotateBytes = null;
+                RotateLocked();
+            }
+            _format = format;
+            _boundaryDelayBytes = (int)(_boundaryDelaySec * format.SampleRate) * format.BytesPerFrame;
+        }
+    }
+
     /// <summary>收到信号时不立即切段；等边界延迟数据写完再切。</summary>
     public void RequestBoundary(TrackInfo? closedTrack, string? lyrics)
     {
@@ -99,10 +117,12 @@ public sealed class SegmentWriter
         string? path;
         TrackInfo? track;
         string? lyrics;
+        AudioFormat? format;
         lock (_lock)
         {
             if (_handle == null) return;
             path = _currentPath;
+            format = _format;
             // The pending track wins because, during the delay, the detector's current track is
             // already the next song.
             track = _pendingClosedTrack ?? TrackProvider?.Invoke();
@@ -117,7 +137,7 @@ public sealed class SegmentWriter
         }
         // Raised after releasing the lock. RotateLocked raises Closed while holding it, so writers
         // on other threads wait for those handlers.
-        if (path != null) Closed?.Invoke(new ClosedSegment(path, track, lyrics));
+        if (path != null) Closed?.Invoke(new ClosedSegment(path, track, lyrics, format));
     }
 
     void RotateLocked()
@@ -134,7 +154,7 @@ public sealed class SegmentWriter
         var path = _currentPath;
         _handle = null;
         _currentPath = null;
-        if (path != null) Closed?.Invoke(new ClosedSegment(path, track, lyrics));
+        if (path != null) Closed?.Invoke(new ClosedSegment(path, track, lyrics, _format));
         OpenSegmentLocked();
     }
 
