@@ -38,8 +38,10 @@ public sealed class SegmentWriter
         _boundaryDelaySec = boundaryDelaySec;
         // Truncated to whole frames so the cut falls on a frame edge, e.g. 2.0 s at 44100 Hz with
         // 4 bytes per frame gives 352800 bytes. SetFormat works it out again for a new format.
-        _boundaryDelayBytes = (int)(boundaryDelaySec * format.SampleRate) * format.BytesPerFrame;
+        _boundaryDelayBytes = DelayBytes(boundaryDelaySec, format);
     }
+
+    static int DelayBytes(double seconds, AudioFormat format) => (int)(seconds * format.SampleRate) * format.BytesPerFrame;
 
     public bool HasOpenSegment { get { lock (_lock) return _handle != null; } }
 
@@ -94,7 +96,7 @@ public sealed class SegmentWriter
                 RotateLocked();
             }
             _format = format;
-            _boundaryDelayBytes = (int)(_boundaryDelaySec * format.SampleRate) * format.BytesPerFrame;
+            _boundaryDelayBytes = DelayBytes(_boundaryDelaySec, format);
         }
     }
 
