@@ -168,7 +168,7 @@ public sealed class ReceiverService : IAsyncDisposable
         var rc = await Task.Run(() => fg2_stop(handle, ms)).ConfigureAwait(false);
         if (rc != 0)
         {
-            // 工作线程仍持有引擎：保留句柄、回调与 GCHandle，防止 use-after-free（C10）。
+            // 工作线程仍持有引擎：保留句柄、回调与 GCHandle，防止 use-after-free。
             _leaked = true;
             _phase = ReceiverPhase.Idle;
             LastError = Localization.Loc.T("receiver.error.stop_timeout");
@@ -226,7 +226,7 @@ public sealed class ReceiverService : IAsyncDisposable
 
     private static string? Text(nint pointer) => pointer == 0 ? null : Marshal.PtrToStringUTF8(pointer);
 
-    // 接收队列满时丢弃并计数（与音频帧背压一致，C9）。
+    // 接收队列满时丢弃并计数（与音频帧背压一致）。
     private void Enqueue(ReceiverPacket packet)
     {
         if (!_queue.Writer.TryWrite(packet)) Interlocked.Increment(ref _dropped);
