@@ -38,7 +38,7 @@ public sealed class LibraryViewModel : ObservableObject
     private LibrarySidebarItem? _selectedSidebarItem;
     private SongItem? _selectedSong;
     private readonly List<SongItem> _selectedItems = new();
-    private bool _suppressSidebar;
+    private bool _rebuildingSidebar;
     private List<Song> _all = new();
     private string _search = "";
     /// <summary>
@@ -367,7 +367,7 @@ public sealed class LibraryViewModel : ObservableObject
             item.NotifyCategoriesChanged();
         }
 
-        AssociateCategory();
+        OnCategoriesChanged();
     }
 
     public void AddCategoryToTargets(IReadOnlyList<SongItem> targets, string category)
@@ -382,10 +382,10 @@ public sealed class LibraryViewModel : ObservableObject
             item.NotifyCategoriesChanged();
         }
 
-        AssociateCategory();
+        OnCategoriesChanged();
     }
 
-    private void AssociateCategory()
+    private void OnCategoriesChanged()
     {
         PersistLibrary();
         RebuildSidebar();
@@ -414,7 +414,7 @@ public sealed class LibraryViewModel : ObservableObject
         // Clearing and refilling SidebarItems can make the bound list push selections through the
         // setter. While this flag is set, ApplyFilter returns early, so those transient selections
         // don't filter the song list.
-        _suppressSidebar = true;
+        _rebuildingSidebar = true;
         try
         {
             SidebarItems.Clear();
@@ -494,7 +494,7 @@ public sealed class LibraryViewModel : ObservableObject
         }
         finally
         {
-            _suppressSidebar = false;
+            _rebuildingSidebar = false;
         }
 
         var selected = SidebarItems.FirstOrDefault(i => !i.IsHeader && i.Key == _filterKey)
@@ -514,7 +514,7 @@ public sealed class LibraryViewModel : ObservableObject
 
     private void ApplyFilter()
     {
-        if (_suppressSidebar)
+        if (_rebuildingSidebar)
             return;
         // In NAS mode the local song list is left as it is, and only the title is refreshed.
         if (IsNasMode)

@@ -34,11 +34,11 @@ public sealed class TrackBoundaryDetector
             // A boundary occurs when the duration differs by more than 0.5 s, or when elapsed
             // falls more than 3 s below the highest seen. With a maximum of 120, an elapsed of 116
             // is a boundary and 118 is not.
-            var timeLikesNew =
+            var timingLooksNew =
                 (prev?.Duration.HasValue == true && duration.HasValue &&
                  Math.Abs(duration.Value - prev!.Duration!.Value) > 0.5) ||
                 (elapsed.HasValue && _maxElapsed is double mx && elapsed.Value < mx - 3.0);
-            if (prev != null && timeLikesNew)
+            if (prev != null && timingLooksNew)
             {
                 closedTrack = prev;
                 var next = info.MakeTrack();
