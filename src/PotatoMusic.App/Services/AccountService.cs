@@ -6,7 +6,6 @@ using PotatoMusic.App.Models;
 using PotatoMusic.App.Localization;
 using Loc = PotatoMusic.App.Localization.Loc;
 using Log = PotatoMusic.Core.Support.Log;
-using Timer = System.Windows.Threading.DispatcherTimer;
 
 namespace PotatoMusic.App.Services;
 

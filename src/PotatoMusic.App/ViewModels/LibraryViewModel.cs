@@ -13,10 +13,6 @@ using PotatoMusic.App.Services.Nas;
 using PotatoMusic.Core.Library;
 using PotatoMusic.Core.Support;
 
-using WpfButton = System.Windows.MessageBoxButton;
-using WpfImage = System.Windows.MessageBoxImage;
-using WpfResult = System.Windows.MessageBoxResult;
-
 namespace PotatoMusic.App.ViewModels;
 
 /// <summary>本地与 NAS 音乐库视图模型；侧边栏过滤与排序写入设置</summary>
@@ -680,7 +676,7 @@ public sealed class LibraryViewModel : ObservableObject
         {
             Log.Error("移到本地音乐失败: " + ex.Message);
             System.Windows.MessageBox.Show(Loc.T("library.move_failed", ex.Message), Loc.T("app.name"),
-                WpfButton.OK, WpfImage.Error);
+                MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
@@ -714,11 +710,11 @@ public sealed class LibraryViewModel : ObservableObject
         var result = System.Windows.MessageBox.Show(
             Loc.T("library.delete_confirm_message"),
             title,
-            WpfButton.YesNo,
-            WpfImage.Warning);
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Warning);
 
         // Anything but Yes, including closing the box, cancels.
-        if (result != WpfResult.Yes)
+        if (result != MessageBoxResult.Yes)
             return;
 
         // The songs were scanned under _libraryRoot, which the output folder setting may have
