@@ -115,9 +115,8 @@ public sealed class NasViewModel : ObservableObject
     {
         get
         {
-            var root = RootPath;
             return _site is not null &&
-                   !string.Equals(_currentPath, root, StringComparison.OrdinalIgnoreCase);
+                   !string.Equals(_currentPath, RootPath, StringComparison.OrdinalIgnoreCase);
         }
     }
 
